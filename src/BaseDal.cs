@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using BaseDal.Models;
 using MongoDB.Bson;
 using MongoDB.Driver;
-using Alsano.CommonUtils.BaseEntities;
-using Alsano.CommonUtils.Metrics;
+using Proline.CommonUtils.BaseEntities;
+using Proline.CommonUtils.Metrics;
 using System.Linq;
 
 

@@ -17,6 +17,7 @@ using MongoDB.Bson.Serialization.Serializers;
 using MongoDB.Driver;
 using MongoDB.Driver.GridFS;
 using Newtonsoft.Json;
+using JsonConvert = Newtonsoft.Json.JsonConvert;
 using Proline.CommonUtils.BaseEntities;
 using Proline.CommonUtils.Metrics;
 using Proline.CommonUtils.Misc;
@@ -976,7 +977,7 @@ namespace BaseDal
 
         internal void AssertTenant(string site)
         {
-            if (DalTenantGuard.Mode == TenantGuardMode.Off || _initializing) return;
+            if (DalTenantGuard.Mode == GuardMode.Off || _initializing) return;
             DalTenantGuard.Assert(_ownerTenant, GetType().Name, site);
         }
 

@@ -3,7 +3,6 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
 using Newtonsoft.Json.Linq;
-using Proline.CommonUtils.ImportExport;
 using Proline.CommonUtils.Misc;
 using System;
 

@@ -1,8 +1,6 @@
 namespace BaseDal;
 
 
-using Alsano.CommonUtils;
-using Alsano.CommonUtils.DBCommon;
 
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;

@@ -38,6 +38,7 @@ public static class MongoCollectionEx
     internal static void AddToAuditLog<T, ID>(MongoCollectionEx<T, ID> mongoCollectionEx,
         ID id, UpdateOptionsEx? updateOptionsEx,
         AuditDbAction auditAction)
+    where T : IEntityWithId<ID>
     {
         if (BaseMongoDal.DbAuditLog == null) return;
 
@@ -60,7 +61,7 @@ public static class MongoCollectionEx
             Action = auditAction,
             AuditUserInfo = auditUserInfo,
 
-            DataBefore = MongoCollectionEx<T, ID>
+            DataBefore = MongoHelper
                 .SerializeDocument(oldEntity)!,
             DataAfter = null,
             DataDiff = null,
@@ -68,7 +69,7 @@ public static class MongoCollectionEx
             FieldName = null,
 
             Caller = String.Join("; ",
-                MongoCollectionEx<T, ID>
+                BaseMongoDal
                 .GetCallingMethodNames(5)),
         };
 

@@ -7,7 +7,6 @@ using MongoDB.Driver.GridFS;
 using MongoDB.Driver.Linq;
 using Newtonsoft.Json.Linq;
 using Proline.CommonUtils.BaseEntities;
-using Proline.CommonUtils.Controls;
 using Proline.CommonUtils.Misc;
 using System;
 using System.Collections;
@@ -315,7 +314,7 @@ namespace BaseDal
             UpdateOptionsEx updateOptionsEx = null)
         {
             var updateOptions = new UpdateOptions { IsUpsert = updateOptionsEx?.IsUpsert ?? false };
-            var updateDefinition = (CreateDefinition(whereExpression, field, value, updateOptions)) ?? Builders<T>.Update.AddToSet(field, value);
+            var updateDefinition = (CreateDefinition<TField>(whereExpression, field, value, updateOptions)) ?? Builders<T>.Update.AddToSet(field, value);
             if (updateOptionsEx == null || !updateOptionsEx.SkipHandleEntitiesBeforeUpdate)
             {
                 HandleEntityBeforeUpdate(updateOptionsEx?.AuditInfo, ref updateDefinition);
@@ -342,7 +341,7 @@ namespace BaseDal
             UpdateOptionsEx updateOptionsEx = null)
         {
             var updateOptions = new UpdateOptions { IsUpsert = updateOptionsEx?.IsUpsert ?? false };
-            var updateDefinition = (CreateDefinition(whereExpression, field, value, updateOptions)) ?? Builders<T>.Update.Push(field, value);
+            var updateDefinition = (CreateDefinition<TField>(whereExpression, field, value, updateOptions)) ?? Builders<T>.Update.Push(field, value);
             if (updateOptionsEx == null || !updateOptionsEx.SkipHandleEntitiesBeforeUpdate)
             {
                 HandleEntityBeforeUpdate(updateOptionsEx?.AuditInfo, ref updateDefinition);

@@ -84,5 +84,29 @@ namespace BaseDal
             var myQueryable = _collection.AsQueryable();
             return myQueryable.FirstOrDefault(x => x.Id == id);
         }
+
+        /// <summary>
+        /// Entities with Id 0 get new Ids from the DAL's identity counter named after the collection;
+        /// the others keep theirs.
+        /// </summary>
+        private void AllocateIds(List<T> entities)
+        {
+            var newEntities = entities.Where(x => x.Id == 0).ToList();
+            if (!newEntities.Any())
+                return;
+
+            if (IdGeneratorSafeMode)
+            {
+                // One call reserves the whole block.
+                var nextId = Dal.GetNextIdentities(Name, newEntities.Count);
+                foreach (var entity in newEntities)
+                    entity.Id = nextId++;
+            }
+            else
+            {
+                foreach (var entity in newEntities)
+                    entity.Id = Dal.GetNextIdentity(Name);
+            }
+        }
     }
 }

@@ -15,7 +15,7 @@ namespace BaseDal
         /// <summary>
         /// Serializes Mongo document to indented JSON, ignoring null values
         /// </summary>
-        public static string SerializeDocument(object document)
+        public static string SerializeDocument(this object document)
         {
             // A null document gives null rather than the JSON text "null".
             if (document != null)

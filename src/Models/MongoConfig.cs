@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using Alsano.CommonUtils.Misc;
+using Proline.CommonUtils.Misc;
 using MongoDB.Driver;
 using MongoDB.Driver.GridFS;
 using System.Text;
