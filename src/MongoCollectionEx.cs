@@ -133,10 +133,10 @@ namespace BaseDal
         {
             Dal?.AssertTenant(nameof(GetCachedByField));
             List<T> entities = null;
-            // The cache key is the value's string form alone, without the field, so two fields
-            // queried with equal-looking values share one entry, and the regex lookup shares this
-            // same dictionary.
-            if (_cacheQuery.TryGetValue(value + "", out var val))
+            // The cache key holds the field and the kind of match as well as the value, so other
+            // fields and regex lookups with the same text keep their own entries.
+            var cacheKey = "eq|" + field + "|" + value;
+            if (_cacheQuery.TryGetValue(cacheKey, out var val))
             {
                 if ((DateTime.UtcNow - val.Item1).TotalSeconds < cacheTimeoutSeconds)
                 {
@@ -150,7 +150,7 @@ namespace BaseDal
                 {
                     // The cached list instance is returned to every caller, so a caller that
                     // modifies it changes what later callers see until it expires.
-                    _cacheQuery[value + ""] = (DateTime.UtcNow, entities);
+                    _cacheQuery[cacheKey] = (DateTime.UtcNow, entities);
                 }
             }
             return entities;
@@ -161,9 +161,8 @@ namespace BaseDal
         {
             Dal?.AssertTenant(nameof(GetCachedByFieldRegex));
             List<T> entities = null;
-            // Keys share the dictionary used by GetCachedByField, so a regex pattern and an
-            // equality value with the same text return each other's results.
-            if (_cacheQuery.TryGetValue(value + "", out var val))
+            var cacheKey = "regex|" + field + "|" + value;
+            if (_cacheQuery.TryGetValue(cacheKey, out var val))
             {
                 if ((DateTime.UtcNow - val.Item1).TotalSeconds < cacheTimeoutSeconds)
                 {
@@ -175,7 +174,7 @@ namespace BaseDal
                 entities = _collection.Find(Builders<T>.Filter.Regex(field, new BsonRegularExpression(value))).ToList();
                 if (entities != null)
                 {
-                    _cacheQuery[value + ""] = (DateTime.UtcNow, entities);
+                    _cacheQuery[cacheKey] = (DateTime.UtcNow, entities);
                 }
             }
             return entities;
@@ -562,7 +561,8 @@ namespace BaseDal
         protected void CheckLicense()
         {
             LicenseStatus status;
-            Dal.CheckLicense(out status);
+            if (!Dal.CheckLicense(out status))
+                throw new Exception($"License check failed: {status}");
         }
 
         internal (string fieldName, string dataBefore, string dataAfter, string dataDiff) GetUpdatedFieldsData<S1, S2>(LambdaExpression fieldExpression, S1 oldDocument,

@@ -62,7 +62,7 @@ namespace BaseDal
 
                 // Creating the wrapper inside the lock means one partition gets only one instance,
                 // even with concurrent callers.
-                collection = CreateMongoCollectionEx(partition);
+                collection = CreatePartition(partition);
                 _collectionsExMap[partition] = collection;
             }
             return collection;
@@ -96,13 +96,8 @@ namespace BaseDal
                     return Enumerable.Empty<T>().AsQueryable();
                 }
 
-                collection = CreateMongoCollectionEx(partition);
+                collection = CreatePartition(partition);
                 _collectionsExMap[partition] = collection;
-
-                // Only AsQueryable applies _persistCreatedOnDate. Wrappers made by GetOrCreate
-                // keep their own default.
-                if (_persistCreatedOnDate != null)
-                    _collectionsExMap[partition].PersistCreatedOnDate = _persistCreatedOnDate.Value;
             }
             return collection.AsQueryable();
         }
@@ -117,5 +112,18 @@ namespace BaseDal
         }
 
         protected abstract TCEX CreateMongoCollectionEx(string partition);
+
+        /// <summary>
+        /// Every partition's collection gets the onCreateCollection callback and, when set,
+        /// persistCreatedOnDate.
+        /// </summary>
+        private TCEX CreatePartition(string partition)
+        {
+            var collection = CreateMongoCollectionEx(partition);
+            if (_persistCreatedOnDate != null)
+                collection.PersistCreatedOnDate = _persistCreatedOnDate.Value;
+            _onCreateCollection?.Invoke(collection._collection);
+            return collection;
+        }
     }
 }
