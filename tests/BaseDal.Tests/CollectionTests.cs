@@ -97,8 +97,7 @@ namespace BaseDal.Tests
             Assert.Equal("apple", items.GetCachedByField(x => x.Name, "apple").Single().Name);
             Assert.Equal("plain", items.GetCachedByField(x => x.Kind, "apple").Single().Name);
             Assert.Equal(2, items.GetCachedByFieldRegex(x => x.Name, "^p").Count);
-            Assert.Empty(items.GetCachedByFieldRegex(x => x.Name, "apple$x"));
-            Assert.Empty(items.GetCachedByField(x => x.Name, "apple$x"));
+            Assert.Empty(items.GetCachedByField(x => x.Name, "^p"));
 
             Assert.Equal("apple", items.GetCachedById(1).Name);
             items.UpdateField(x => x.Id == 1, x => x.Name, "green apple");

@@ -75,23 +75,24 @@ namespace BaseDal.Tests
         }
 
         [Fact]
-        public void MigrateConfigsMovesValueToVal()
+        public void OpeningADalMigratesOldConfigValues()
         {
-            var configs = _dal.GetCollection("Configs");
-            configs.InsertMany(new[]
+            _dal.GetCollection("Configs").InsertMany(new[]
             {
                 BsonDocument.Parse("{ _id: 'count', Value: { _t: 'Int32', _v: 5 } }"),
                 BsonDocument.Parse("{ _id: 'name', Value: 'text' }"),
                 BsonDocument.Parse("{ _id: 'settings', Value: { _t: 'Settings', Mode: 'slow', Level: 1 } }"),
-                BsonDocument.Parse("{ _id: 'kept', Val: 7 }"),
+                BsonDocument.Parse("{ _id: 'kept', Val: 7, Value: 1 }"),
             });
+            _dal.GetCollection("ConfigMaps").InsertOne(BsonDocument.Parse("{ _id: 'm.k', Map: 'm', Key: 'k', Value: { _t: 'String', _v: 'v' } }"));
 
-            _dal.MigrateConfigs("Configs");
+            using var reopened = new TestDal("mongodb://localhost:27017", _dal.DatabaseName);
 
-            Assert.Equal(5, _dal.GetConfig<int>("count"));
-            Assert.Equal("text", _dal.GetConfig<string>("name"));
-            Assert.Equal("slow", _dal.GetConfig<Settings>("settings").Mode);
-            Assert.Equal(7, _dal.GetConfig<int>("kept"));
+            Assert.Equal(5, reopened.GetConfig<int>("count"));
+            Assert.Equal("text", reopened.GetConfig<string>("name"));
+            Assert.Equal("slow", reopened.GetConfig<Settings>("settings").Mode);
+            Assert.Equal(7, reopened.GetConfig<int>("kept"));
+            Assert.Equal("v", reopened.GetConfigMapValue<string>("m", "k"));
         }
 
         [Fact]

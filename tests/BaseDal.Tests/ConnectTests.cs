@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using MongoDB.Bson;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using BaseDal.Models;
@@ -36,7 +38,8 @@ namespace BaseDal.Tests
             var config = TestDal.NewConfig("connect");
             using var dal = new TestDal(config);
             AssertConfigRoundTrip(dal);
-            Assert.Contains("ConfigMaps", dal.GetAllCollectionNames());
+            var indexes = dal.GetCollection("ConfigMaps").Indexes.List().ToList().Select(x => x["key"].ToJson());
+            Assert.Equal(new[] { "{ \"_id\" : 1 }", "{ \"Map\" : 1 }", "{ \"Key\" : 1 }" }, indexes);
 
             using var second = new TestDal(config.ToConnectionString(), config.DbName);
             Assert.Equal("hello", second.GetConfig<string>("greeting"));
