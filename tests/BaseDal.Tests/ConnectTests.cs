@@ -12,19 +12,8 @@ using Xunit;
 namespace BaseDal.Tests
 {
     [Collection("Mongod")]
-    public class ConnectTests : IDisposable
+    public class ConnectTests : EnvironmentTests
     {
-        private readonly Dictionary<string, string> _env = new Dictionary<string, string>();
-
-        public ConnectTests()
-        {
-            MongoConfig.EnvironmentReader = name => _env.TryGetValue(name, out var value) ? value : null;
-        }
-
-        public void Dispose()
-        {
-            MongoConfig.EnvironmentReader = Environment.GetEnvironmentVariable;
-        }
 
         private static void AssertConfigRoundTrip(BaseMongoDal dal)
         {
@@ -51,12 +40,12 @@ namespace BaseDal.Tests
             var server = MongodFixture.StartServer(27018, "--auth admin:s3cret");
             try
             {
-                _env["MONGO_USERNAME"] = "admin";
-                _env["MONGO_PASSWORD"] = "s3cret";
+                Env["MONGO_USERNAME"] = "admin";
+                Env["MONGO_PASSWORD"] = "s3cret";
                 using var dal = new TestDal(TestDal.NewConfig("auth", port: 27018));
                 AssertConfigRoundTrip(dal);
 
-                _env["MONGO_USERNAME"] = "intruder";
+                Env["MONGO_USERNAME"] = "intruder";
                 Assert.ThrowsAny<MongoException>(() => new TestDal(TestDal.NewConfig("auth", port: 27018)));
             }
             finally
@@ -85,8 +74,8 @@ namespace BaseDal.Tests
             var server = MongodFixture.StartServer(27019, $"--tlsCertificateKeyFile {Path.Combine(dir, "server.pem")}");
             try
             {
-                _env["MONGO_TLS"] = "true";
-                _env["MONGO_TLS_CA_FILE"] = Path.Combine(dir, "ca.pem");
+                Env["MONGO_TLS"] = "true";
+                Env["MONGO_TLS_CA_FILE"] = Path.Combine(dir, "ca.pem");
                 using var dal = new TestDal(TestDal.NewConfig("tls", port: 27019));
                 AssertConfigRoundTrip(dal);
             }

@@ -8,25 +8,14 @@ using Xunit;
 
 namespace BaseDal.Tests
 {
-    public class MongoConfigTests : IDisposable
+    public class MongoConfigTests : EnvironmentTests
     {
-        private readonly Dictionary<string, string> _env = new Dictionary<string, string>();
-
-        public MongoConfigTests()
-        {
-            MongoConfig.EnvironmentReader = name => _env.TryGetValue(name, out var value) ? value : null;
-        }
-
-        public void Dispose()
-        {
-            MongoConfig.EnvironmentReader = Environment.GetEnvironmentVariable;
-        }
 
         [Fact]
         public void ConfigGivesConnectionStringAndClientSettings()
         {
-            _env["MONGO_TLS"] = "true";
-            _env["MONGO_APP_NAME"] = "  reports  ";
+            Env["MONGO_TLS"] = "true";
+            Env["MONGO_APP_NAME"] = "  reports  ";
             var config = new MongoConfig
             {
                 Servers = new List<MongoHost> { new MongoHost { Host = "db1", Port = 27018 }, new MongoHost { Host = "db2" } },
@@ -68,12 +57,12 @@ namespace BaseDal.Tests
         [Fact]
         public void EnvironmentCredentialsServeOnlyWhenConfigLacksEither()
         {
-            _env["MONGO_USERNAME"] = "envUser";
-            _env["MONGO_PASSWORD"] = "envPass";
+            Env["MONGO_USERNAME"] = "envUser";
+            Env["MONGO_PASSWORD"] = "envPass";
             Assert.Equal(("envUser", "envPass"), new MongoConfig { UserName = "app" }.ResolveCredentials());
             Assert.Equal(("app", "pw"), new MongoConfig { UserName = "app", Password = "pw" }.ResolveCredentials());
 
-            _env.Remove("MONGO_PASSWORD");
+            Env.Remove("MONGO_PASSWORD");
             var config = new MongoConfig { DbName = "Shop" };
             Assert.Equal(((string)null, (string)null), config.ResolveCredentials());
             Assert.Null(config.ToMongoClientSettings().Credential);
@@ -83,19 +72,19 @@ namespace BaseDal.Tests
         [Fact]
         public void AppNameIsTrimmedTo128Bytes()
         {
-            _env["MONGO_APP_NAME"] = new string('a', 127) + "é";
+            Env["MONGO_APP_NAME"] = new string('a', 127) + "é";
             Assert.Equal(new string('a', 127), new MongoConfig().ApplicationName);
-            _env["MONGO_APP_NAME"] = "   ";
+            Env["MONGO_APP_NAME"] = "   ";
             Assert.Null(new MongoConfig().ApplicationName);
         }
 
         [Fact]
         public void TlsOnlyForAValueParsedAsTrue()
         {
-            _env["MONGO_TLS"] = "yes";
+            Env["MONGO_TLS"] = "yes";
             Assert.False(new MongoConfig().UseTls);
             Assert.False(new MongoConfig().ToMongoClientSettings().UseTls);
-            _env["MONGO_TLS"] = "True";
+            Env["MONGO_TLS"] = "True";
             Assert.True(new MongoConfig().UseTls);
         }
     }

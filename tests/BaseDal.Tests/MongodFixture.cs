@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -110,6 +111,22 @@ namespace BaseDal.Tests
                 Servers = new System.Collections.Generic.List<MongoHost> { new MongoHost { Host = host, Port = port } },
                 DbName = prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 8),
             };
+        }
+    }
+
+    /// <summary>Tests whose environment variables come from <c>Env</c> through MongoConfig.EnvironmentReader.</summary>
+    public abstract class EnvironmentTests : IDisposable
+    {
+        protected readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+
+        protected EnvironmentTests()
+        {
+            MongoConfig.EnvironmentReader = name => Env.TryGetValue(name, out var value) ? value : null;
+        }
+
+        public virtual void Dispose()
+        {
+            MongoConfig.EnvironmentReader = Environment.GetEnvironmentVariable;
         }
     }
 }

@@ -10,25 +10,23 @@ using Xunit;
 namespace BaseDal.Tests
 {
     [Collection("Mongod")]
-    public class ToolsTests : IDisposable
+    public class ToolsTests : EnvironmentTests
     {
         private const string Host = "localhost:27017";
         private static readonly string Bin = Path.Combine(MongodFixture.RepoRoot, "stubs", "mongod", "bin");
         private readonly string _dir = Directory.CreateTempSubdirectory("basedal-tools").FullName;
-        private readonly Dictionary<string, string> _env = new Dictionary<string, string>();
         private readonly TestDal _dal = TestDal.Create("tools");
         private readonly string _db;
 
         public ToolsTests()
         {
-            MongoConfig.EnvironmentReader = name => _env.TryGetValue(name, out var value) ? value : null;
             _db = _dal.DatabaseName;
             Seed(_dal);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            MongoConfig.EnvironmentReader = Environment.GetEnvironmentVariable;
+            base.Dispose();
             _dal.Dispose();
             Directory.Delete(_dir, true);
         }
@@ -97,16 +95,16 @@ namespace BaseDal.Tests
             var server = MongodFixture.StartServer(27018, "--auth admin:s3cret");
             try
             {
-                _env["MONGO_USERNAME"] = "admin";
-                _env["MONGO_PASSWORD"] = "s3cret";
+                Env["MONGO_USERNAME"] = "admin";
+                Env["MONGO_PASSWORD"] = "s3cret";
                 using var secured = TestDal.Create("tools", port: 27018);
                 Seed(secured);
-                _env.Remove("MONGO_PASSWORD");
-                _env["MONGO_YAML_PATH"] = yaml;
+                Env.Remove("MONGO_PASSWORD");
+                Env["MONGO_YAML_PATH"] = yaml;
 
                 Assert.Equal("0", BaseMongoDal.MongoDump(Bin, _dir, "localhost:27018", secured.DatabaseName, "Scores"));
                 Assert.True(new FileInfo(Path.Combine(_dir, "dump", secured.DatabaseName, "Scores.bson")).Length > 0);
-                _env["MONGO_USERNAME"] = "intruder";
+                Env["MONGO_USERNAME"] = "intruder";
                 Assert.Equal("1", BaseMongoDal.MongoDump(Bin, _dir, "localhost:27018", secured.DatabaseName, "Scores"));
             }
             finally
@@ -115,11 +113,11 @@ namespace BaseDal.Tests
             }
 
             Assert.Equal(" -h x --username=u", BaseMongoDal.AddToolsLogin(" -h x --username=u"));
-            _env["MONGO_TLS"] = "true";
-            _env["MONGO_TLS_CA_FILE"] = "/ca.pem";
+            Env["MONGO_TLS"] = "true";
+            Env["MONGO_TLS_CA_FILE"] = "/ca.pem";
             Assert.Equal($" --username=intruder --authenticationDatabase=admin --config=\"{yaml}\" --ssl --sslCAFile=\"/ca.pem\"  -h x",
                 BaseMongoDal.AddToolsLogin(" -h x"));
-            _env.Remove("MONGO_YAML_PATH");
+            Env.Remove("MONGO_YAML_PATH");
             Assert.Equal(" -h x", BaseMongoDal.AddToolsLogin(" -h x"));
         }
     }
