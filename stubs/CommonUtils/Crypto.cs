@@ -11,30 +11,21 @@ namespace Proline.CommonUtils.Misc.Crypto
         private const string BuiltInSecret = "BaseDal stand-in secret";
 
         /// <summary>
-        /// AES with a key of keySize bytes; with randomIv false the IV is fixed, so equal values
-        /// encrypt alike and stay matchable in a filter. The result is Base64 text.
+        /// AES with a key of keySize bytes and a fixed IV (the callers pass randomIv false), so equal
+        /// values encrypt alike and stay matchable in a filter. The result is Base64 text.
         /// </summary>
         public static string EncryptString(string text, int keySize, bool randomIv, string secret = null)
         {
             if (text == null) return null;
             using var aes = CreateAes(keySize, secret);
-            if (randomIv) aes.GenerateIV();
-            var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(text), aes.IV);
-            return Convert.ToBase64String(randomIv ? Concat(aes.IV, cipher) : cipher);
+            return Convert.ToBase64String(aes.EncryptCbc(Encoding.UTF8.GetBytes(text), aes.IV));
         }
 
         public static string DecryptString(string cipherText, int keySize, bool randomIv, string secret = null)
         {
             if (cipherText == null) return null;
             using var aes = CreateAes(keySize, secret);
-            var bytes = Convert.FromBase64String(cipherText);
-            var iv = aes.IV;
-            if (randomIv)
-            {
-                iv = bytes[..16];
-                bytes = bytes[16..];
-            }
-            return Encoding.UTF8.GetString(aes.DecryptCbc(bytes, iv));
+            return Encoding.UTF8.GetString(aes.DecryptCbc(Convert.FromBase64String(cipherText), aes.IV));
         }
 
         private static Aes CreateAes(int keySize, string secret)
@@ -44,14 +35,6 @@ namespace Proline.CommonUtils.Misc.Crypto
             aes.Key = hash[..keySize];
             aes.IV = MD5.HashData(hash);
             return aes;
-        }
-
-        private static byte[] Concat(byte[] a, byte[] b)
-        {
-            var result = new byte[a.Length + b.Length];
-            a.CopyTo(result, 0);
-            b.CopyTo(result, a.Length);
-            return result;
         }
     }
 

@@ -444,8 +444,6 @@ const commands = {
         const results = mingo.aggregate(coll ? coll.docs : [], pipeline);
         return openCursor(`${db}.${collName || '$cmd.aggregate'}`, results, cmd.cursor && cmd.cursor.batchSize);
     },
-    count: (conn, cmd, db) => ({ n: matching(getCollection(db, cmd.count, false), cmd.query).length, ok: 1 }),
-    create: (conn, cmd, db) => { getCollection(db, cmd.create, true); return { ok: 1 }; },
     listCollections: (conn, cmd, db) => {
         const names = [...(databases.get(db) || new Map()).keys()];
         let infos = names.map(name => cmd.nameOnly ? { name, type: 'collection' } : {
