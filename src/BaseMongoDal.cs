@@ -363,7 +363,10 @@ namespace BaseDal
         {
             var arguments = $" -h {hostName} -d {fromDbName} -c {collectionName} --gzip --archive={archiveName}";
             var fileNamePath = Path.Combine(mongoBinPath, "mongodump");
-            RunProcess(nameof(MongoDumpAsGzipToArchive), workingDirectory, fileNamePath, arguments);
+            if (RunProcess(nameof(MongoDumpAsGzipToArchive), workingDirectory, fileNamePath, arguments) != "0")
+            {
+                throw new Exception("mongodump failed to write archive '" + archiveName + "'");
+            }
         }
 
         public static void MongoRestoreArchivedGzip(string mongoBinPath, string workingDirectory, string hostName, string toDbName, string collectionFileName, string toCollectionName,
@@ -380,14 +383,17 @@ namespace BaseDal
                 arguments += $" --nsFrom=\"{fromDbName}.{fromCollectionName}\" --nsTo=\"{toDbName}.{toCollectionName}\"";
             }
             var fileNamePath = Path.Combine(mongoBinPath, "mongorestore");
-            RunProcess(nameof(MongoRestoreArchivedGzip), workingDirectory, fileNamePath, arguments);
+            if (RunProcess(nameof(MongoRestoreArchivedGzip), workingDirectory, fileNamePath, arguments) != "0")
+            {
+                throw new Exception("mongorestore failed to restore archive '" + collectionFileName + "'");
+            }
         }
 
         private static string RunProcess(string callingMethodName, string workingDirectory, string fileNamePath, string arguments)
         {
             arguments = AddToolsLogin(arguments);
             Console.WriteLine($"Method: {callingMethodName}; File: {fileNamePath}; Arguments: {arguments};");
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -574,7 +580,7 @@ namespace BaseDal
             if (entity != null && entity.Val != null)
             {
                 // check if T is of type correctly
-                if (entity.Val.GetType() == typeof(T))
+                if (entity.Val is T)
                 {
                     return (entity.UpdatedOn, entity.Val);
                 }
@@ -618,7 +624,7 @@ namespace BaseDal
                             CollectionName = CONFIGS_COLLECTION_NAME,
                             EntityName = nameof(ConfigEntity<T>),
                             RecordId = id,
-                            Action = AuditDbAction.Save,
+                            Action = AuditDbAction.Delete,
                             AuditUserInfo = updateOptionsEx.AuditInfo,
                             DataBefore = JsonConvert.SerializeObject(origEntity, Formatting.Indented, _jsonSettings),
                         };
@@ -733,7 +739,7 @@ namespace BaseDal
                         var delList = new List<AuditLogInfo>();
                         foreach (var orig in origItems)
                         {
-                            var origId = (orig as IEntityWithId<int>)?.Id.ToString() ?? (orig as IEntityWithId<string>)?.Id;
+                            var origId = orig.Id;
                             var auditLogInfo = new AuditLogInfo
                             {
                                 DataBaseName = DatabaseName,
@@ -780,7 +786,7 @@ namespace BaseDal
             if (entity != null && entity.Val != null)
             {
                 // check if T is of type correctly
-                if (entity.Val.GetType() == typeof(T))
+                if (entity.Val is T)
                 {
                     return (entity.UpdatedOn, entity.Val);
                 }
@@ -866,7 +872,7 @@ namespace BaseDal
                             CollectionName = CONFIG_MAPS_COLLECTION_NAME,
                             EntityName = nameof(ConfigMapEntity<T>),
                             RecordId = id,
-                            Action = AuditDbAction.Save,
+                            Action = AuditDbAction.Delete,
                             AuditUserInfo = updateOptionsEx.AuditInfo,
                             DataBefore = JsonConvert.SerializeObject(origEntity, Formatting.Indented, _jsonSettings),
                         };
@@ -911,7 +917,8 @@ namespace BaseDal
             Dictionary<string, string> updatedFields, BsonDocument entity, AuditUserInfo auditUserInfo, 
             MongoChangeStreamParams changeStreamParams)
         {
-            // DocumentKey -> {{ "_id" : "Map.Key" }}
+            // DocumentKey -> {{ "_id" : "Map.Key" }}; drop and invalidate events have none.
+            if (documentKey == null) return;
             var id = BsonDocument.Parse(documentKey)["_id"].ToString();
             var tokens = id.Split(new [] {'.'}, 2); // Key can contain a "."
             if (tokens.Length != 2) return;
@@ -1124,7 +1131,7 @@ namespace BaseDal
             _initializing = true;
             try
             {
-                InitCore(mongoSettings, dbName, gridFSBucketOptions);
+                InitCore(mongoSettings, dbName, readPreference, gridFSBucketOptions);
             }
             finally
             {
@@ -1132,10 +1139,12 @@ namespace BaseDal
             }
         }
 
-        private void InitCore(MongoClientSettings mongoSettings, string dbName, GridFSBucketOptions gridFSBucketOptions)
+        private void InitCore(MongoClientSettings mongoSettings, string dbName, ReadPreference readPreference, GridFSBucketOptions gridFSBucketOptions)
         {
             _client = GetMongoClient(mongoSettings);
             _database = _client.GetDatabase(dbName);
+            if (readPreference != null)
+                _database = _database.WithReadPreference(readPreference);
             _NextIdentity = _database.GetCollection<NextIdentityRecord>("NextIdentity");
             var confMapCollection = _database.GetCollection<BsonDocument>(CONFIG_MAPS_COLLECTION_NAME);
             confMapCollection.Indexes.CreateOne(new CreateIndexModel<BsonDocument>(Builders<BsonDocument>.IndexKeys.Ascending("Map")));
@@ -1149,10 +1158,10 @@ namespace BaseDal
         {
             lock (_propertyInfoByTypeMap)
             {
-                if (!_propertyInfoByTypeMap.TryGetValue(type.Name, out var map))
+                if (!_propertyInfoByTypeMap.TryGetValue(type.FullName, out var map))
                 {
                     map = type.GetProperties().ToDictionary(x => x.Name);
-                    _propertyInfoByTypeMap[type.Name] = map;
+                    _propertyInfoByTypeMap[type.FullName] = map;
                 }
                 return map;
             }
@@ -1183,7 +1192,7 @@ namespace BaseDal
         public void DownloadFileFromDBWithGridFS(string path, string filename)
         {
             AssertTenant(nameof(DownloadFileFromDBWithGridFS));
-            using (Stream fileStream = new FileStream(path, FileMode.OpenOrCreate))
+            using (Stream fileStream = new FileStream(path, FileMode.Create))
             {
                 gridFS.DownloadToStreamByName(filename, fileStream);
             }

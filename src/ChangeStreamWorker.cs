@@ -143,8 +143,9 @@ internal sealed class ChangeStreamWorker<TDoc>
             {
                 FailedOnce(null, ex, usedToken);
 
-                // A token that failed before the first batch is dropped so the next open starts from now.
-                if (usedToken && !trackedChanges)
+                // A token that the server refused before the first batch is dropped so the next open
+                // starts from now; one held while the server could not be reached is kept.
+                if (usedToken && !trackedChanges && ex is MongoServerException)
                     _token = null;
             }
             finally

@@ -682,7 +682,7 @@ namespace BaseDal
                 BaseMongoDal.DbAuditLog.SaveAuditRecord(auditLog);
 
                 var count = document != null ? 1 : 0;
-                return new ReplaceOneResult.Acknowledged(count, count, false);
+                return new ReplaceOneResult.Acknowledged(count, count, null);
             }
 
             return collection.ReplaceOne(filter, newDocuemnt, replaceOptions);
@@ -724,7 +724,7 @@ namespace BaseDal
                 BaseMongoDal.DbAuditLog.SaveAuditRecord(auditLog);
 
                 var count = document != null ? 1 : 0;
-                return new UpdateResult.Acknowledged(count, count, false);
+                return new UpdateResult.Acknowledged(count, count, null);
             }
 
             return collection.UpdateOne(filter, updateDefinition, updateOptions);
@@ -763,7 +763,7 @@ namespace BaseDal
                 BaseMongoDal.DbAuditLog.SaveAuditRecord(auditLog);
 
                 var count = document != null ? 1 : 0;
-                return new ReplaceOneResult.Acknowledged(count, count, false);
+                return new ReplaceOneResult.Acknowledged(count, count, null);
             }
 
             return collection.ReplaceOne(x => x.Id.Equals(newEntity.Id), newEntity, replaceOptions);
@@ -774,11 +774,11 @@ namespace BaseDal
         {
             // With upsert, a plain AddToSet or Push on a document that does not match yet would be
             // applied to the upserted document; when no matching document has the array, the array
-            // is set to a one-element list instead. SingleOrDefault throws if the filter matches
-            // more than one document.
+            // is set to a one-element list instead. When the filter matches more than one document,
+            // the first one decides, as it is the one the update changes.
             if (updateOptions.IsUpsert)
             {
-                var doc = _collection.Find(whereExpression).ToList().Select(field.Compile()).SingleOrDefault();
+                var doc = _collection.Find(whereExpression).ToList().Select(field.Compile()).FirstOrDefault();
                 // A null result means either no document matched or the matching document has a
                 // null array; both fall through to the Set that creates the array.
                 if (doc != null)
@@ -798,7 +798,7 @@ namespace BaseDal
         {
             if (updateOptions.IsUpsert)
             {
-                var doc = _collection.OfType<TDt>().Find(whereExpression).ToList().Select(field.Compile()).SingleOrDefault();
+                var doc = _collection.OfType<TDt>().Find(whereExpression).ToList().Select(field.Compile()).FirstOrDefault();
                 if (doc != null)
                 {
                     return null;

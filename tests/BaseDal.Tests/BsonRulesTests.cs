@@ -59,6 +59,10 @@ namespace BaseDal.Tests
             Assert.Equal("p4ss", (string)back.Secret);
             // Equal values encrypt alike, so they stay matchable in a filter.
             Assert.Equal(doc["Secret"], new Sample { Secret = "p4ss" }.ToBsonDocument()["Secret"]);
+            // An unset secret is stored as null and reads back as null.
+            var unset = new Sample().ToBsonDocument();
+            Assert.Equal(BsonNull.Value, unset["Secret"]);
+            Assert.Null(BsonSerializer.Deserialize<Sample>(unset).Secret);
         }
 
         [Theory]

@@ -2,10 +2,14 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization.Serializers;
 using MongoDB.Driver;
+using MongoDB.Driver.Core.Clusters;
+using MongoDB.Driver.Core.Connections;
+using MongoDB.Driver.Core.Servers;
 using Proline.CommonUtils.BaseEntities;
 using Xunit;
 
@@ -141,13 +145,14 @@ namespace BaseDal.Tests
         }
 
         [Fact]
-        public void WorkerReopensWithItsTokenAndDropsOneThatFailsBeforeTheFirstBatch()
+        public void WorkerKeepsItsTokenWhileUnreachableAndDropsOneTheServerRejects()
         {
             var token = new BsonDocument("_data", "01");
             var change = new ChangeStreamDocument<BsonDocument>(new BsonDocument { { "_id", token }, { "operationType", "insert" } }, BsonDocumentSerializer.Instance);
             var opens = new List<BsonDocument>();
             var handled = new List<ChangeStreamDocument<BsonDocument>>();
             var openedWith = new List<bool>();
+            var connection = new ConnectionId(new ServerId(new ClusterId(), new DnsEndPoint("localhost", 27017)));
             using var cts = new CancellationTokenSource();
             var worker = new ChangeStreamWorker<BsonDocument>("fake", (startAfter, ct) =>
             {
@@ -155,7 +160,8 @@ namespace BaseDal.Tests
                 switch (opens.Count)
                 {
                     case 1: return new FakeCursor(() => new[] { change }, () => throw new MongoException("lost"));
-                    case 2: return new FakeCursor(() => throw new MongoException("token rejected"));
+                    case 2: throw new TimeoutException("server unreachable");
+                    case 3: return new FakeCursor(() => throw new MongoCommandException(connection, "token rejected", new BsonDocument(), new BsonDocument("code", 286)));
                     default:
                         cts.Cancel();
                         return new FakeCursor();
@@ -164,7 +170,7 @@ namespace BaseDal.Tests
 
             worker.Run();
 
-            Assert.Equal(new[] { null, token, null }, opens);
+            Assert.Equal(new[] { null, token, token, null }, opens);
             Assert.Equal(new[] { change }, handled);
             Assert.Equal(new[] { false }, openedWith);
         }

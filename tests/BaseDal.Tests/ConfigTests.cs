@@ -28,10 +28,12 @@ namespace BaseDal.Tests
             _dal.SaveConfig("level", 3);
             _dal.SaveConfig("settings", new Settings { Mode = "fast", Level = 2 });
             _dal.SaveConfig("when", new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Local));
+            _dal.SaveConfig<int?>("maybe", 7);
 
             Assert.Equal(3, _dal.GetConfig<int>("level"));
             Assert.Equal("fast", _dal.GetConfig<Settings>("settings").Mode);
             Assert.Equal(new DateTime(2026, 5, 1, 8, 0, 0), _dal.GetConfig<DateTime>("when"));
+            Assert.Equal(7, _dal.GetConfig<int?>("maybe"));
             var (time, value) = _dal.GetConfigWithTime<int>("level");
             Assert.Equal(3, value);
             Assert.InRange(time, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
@@ -68,6 +70,7 @@ namespace BaseDal.Tests
             Assert.Equal(3, _dal.GetConfigMapValuesCached<int>("limits").Count);
             Assert.Equal(new Dictionary<string, int> { ["e"] = 5 }, _dal.GetConfigMapValuesCached<int>("limits", 0));
             Assert.Equal(9, _dal.GetConfigMapValue<int>("other", "c"));
+            Assert.Equal(9, _dal.GetConfigMapValue<int?>("other", "c"));
 
             Assert.True(_dal.RemoveConfigMapValue<int>("limits", "e", null));
             Assert.False(_dal.RemoveConfigMapValue<int>("limits", "e", null));

@@ -38,6 +38,8 @@ namespace BaseDal.Tests
             var bytes = Enumerable.Range(0, 600_000).Select(x => (byte)(x * 7)).ToArray();
             File.WriteAllBytes(Path.Combine(dir, "in.bin"), bytes);
 
+            File.WriteAllBytes(Path.Combine(dir, "out.bin"), new byte[700_000]);
+
             _dal.UploadFileToDBWithGridFS(Path.Combine(dir, "in.bin"), "report.bin");
             _dal.DownloadFileFromDBWithGridFS(Path.Combine(dir, "out.bin"), "report.bin");
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(dir, "out.bin")));

@@ -85,6 +85,10 @@ namespace BaseDal.Tests
 
             var ex = Assert.Throws<Exception>(() => BaseMongoDal.MongoRestoreArchivedGzip(Bin, _dir, Host, _db, "missing.gz", "Scores"));
             Assert.StartsWith("Please verify file path", ex.Message);
+
+            File.WriteAllText(Path.Combine(_dir, "plain.gz"), "not an archive");
+            Assert.Throws<Exception>(() => BaseMongoDal.MongoRestoreArchivedGzip(Bin, _dir, Host, _db, "plain.gz", "Scores"));
+            Assert.Throws<Exception>(() => BaseMongoDal.MongoDumpAsGzipToArchive(Bin, _dir, Host, _db, "Scores", "no-such-dir/scores.gz"));
         }
 
         [Fact]

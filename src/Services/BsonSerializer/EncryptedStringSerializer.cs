@@ -16,7 +16,12 @@ namespace BaseDal.Services.BsonSerializer
             MongoDB.Bson.Serialization.BsonDeserializationContext context,
             BsonDeserializationArgs args)
         {
-            // The stored value must be a BSON string; any other type makes ReadString throw.
+            // The stored value must be a BSON string or null; any other type makes ReadString throw.
+            if (context.Reader.CurrentBsonType == BsonType.Null)
+            {
+                context.Reader.ReadNull();
+                return null;
+            }
             return (EncryptedString)AvaAesCrypto.DecryptString(context.Reader.ReadString(), 16, false);
         }
 
@@ -24,6 +29,11 @@ namespace BaseDal.Services.BsonSerializer
             MongoDB.Bson.Serialization.BsonSerializationContext context,
             BsonSerializationArgs args, EncryptedString value)
         {
+            if (value == null)
+            {
+                context.Writer.WriteNull();
+                return;
+            }
             context.Writer.WriteString(AvaAesCrypto.EncryptString(value, 16, false));
         }
     }
