@@ -1,5 +1,4 @@
 using System;
-using BaseDal;
 using Proline.CommonUtils.BaseEntities;
 
 using MongoDB.Bson;
@@ -32,7 +31,7 @@ public static class MongoCollectionEx
         // passed so the update does not write a second audit entry.
         return mongoCollectionEx.UpdateField(x => x.Id!.Equals(id),
             x => x.IsDeleted, true,
-            (UpdateOptionsEx?)null);
+            null);
     }
 
     internal static void AddToAuditLog<T, ID>(MongoCollectionEx<T, ID> mongoCollectionEx,
