@@ -418,8 +418,8 @@ namespace BaseDal
         /// </summary>
         internal static string AddToolsLogin(string arguments)
         {
-            var configPath = MongoConfig.EnvironmentReader("MONGO_YAML_PATH")?.Trim();
-            var username = MongoConfig.EnvironmentReader("MONGO_USERNAME");
+            var configPath = MongoConfig.EnvironmentReader(MongoConfig.EnvYamlPath)?.Trim();
+            var username = MongoConfig.EnvironmentReader(MongoConfig.EnvUserName);
             if (string.IsNullOrEmpty(configPath) || string.IsNullOrEmpty(username) || ExistingLoginRegex.IsMatch(arguments ?? ""))
             {
                 return arguments;
@@ -431,10 +431,10 @@ namespace BaseDal
             }
             var loginArgs = new StringBuilder();
             loginArgs.Append($" --username={username} --authenticationDatabase=admin --config=\"{configPath}\"");
-            if (bool.TryParse(MongoConfig.EnvironmentReader("MONGO_TLS"), out var tls) && tls)
+            if (bool.TryParse(MongoConfig.EnvironmentReader(MongoConfig.EnvTls), out var tls) && tls)
             {
                 loginArgs.Append(" --ssl");
-                var caFile = MongoConfig.EnvironmentReader("MONGO_TLS_CA_FILE");
+                var caFile = MongoConfig.EnvironmentReader(MongoConfig.EnvTlsCaFile);
                 if (!string.IsNullOrEmpty(caFile))
                 {
                     loginArgs.Append($" --sslCAFile=\"{caFile}\"");

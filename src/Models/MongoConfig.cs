@@ -121,7 +121,7 @@ namespace BaseDal.Models
             {
                 // Matches AuthSource and AuthMechanism used by ToMongoClientSettings, so both
                 // forms authenticate the same way.
-                query.Add("authSource=admin");
+                query.Add("authSource=" + AuthSource);
                 query.Add("authMechanism=" + AuthMechanism);
             }
 
