@@ -1631,8 +1631,8 @@ namespace BaseDal
                     one) { IsUpsert = true };
                 writes.Add(model);
             }
-            var taskBulkWrite = await collection.BulkWriteAsync(writes);
-            return taskBulkWrite.RequestCount;
+            var bulkWriteResult = await collection.BulkWriteAsync(writes);
+            return bulkWriteResult.RequestCount;
         }
 
         protected internal async Task<int> SaveBulkForIntIdAsync<T>(List<T> records, IMongoCollection<T> collection, int maxBulkItems = 1000, int maxDegreeOfParallelism = 0)
@@ -1697,8 +1697,8 @@ namespace BaseDal
                     one) { IsUpsert = true };
                 writes.Add(model);
             }
-            var taskBulkWrite = await collection.BulkWriteAsync(writes);
-            return taskBulkWrite.RequestCount;
+            var bulkWriteResult = await collection.BulkWriteAsync(writes);
+            return bulkWriteResult.RequestCount;
         }
 
         protected internal void UpdateFieldsByPartialEntityBulk<T, TPartial, ID>(List<TPartial> partialRecords,

@@ -74,9 +74,9 @@ namespace BaseDal.Services.BsonSerializer
             return _value.ToLower();
         }
 
-        public bool Contains(string qwer)
+        public bool Contains(string value)
         {
-            return _value.Contains(qwer);
+            return _value.Contains(value);
         }
 
         /// <summary>
@@ -93,12 +93,9 @@ namespace BaseDal.Services.BsonSerializer
             return StringUtils.RemoveSpecialCharacters(_value);
         }
 
-        /// <summary>
-        /// The second argument is a length, as in string.Substring, not an end index.
-        /// </summary>
-        public string Substring(int from, int to)
+        public string Substring(int startIndex, int length)
         {
-            return _value.Substring(from, to);
+            return _value.Substring(startIndex, length);
         }
     }
 }
