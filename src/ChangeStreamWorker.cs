@@ -30,7 +30,7 @@ internal sealed class ChangeStreamWorker<TDoc>
     /// Latest resume token seen; null means the next open starts from the current point of the
     /// stream rather than resuming.
     /// </summary>
-    private MongoDB.Bson.BsonDocument _token;
+    private BsonDocument _token;
 
     /// <summary>
     /// Set by the first failure of an outage and cleared on the next successful open, so an outage
@@ -38,7 +38,7 @@ internal sealed class ChangeStreamWorker<TDoc>
     /// </summary>
     private bool _inFailure;
 
-    internal MongoDB.Bson.BsonDocument ResumeToken => _token;
+    internal BsonDocument ResumeToken => _token;
 
     /// <summary>
     /// True until the open callback has fired for the current open; re-armed after every cycle so
@@ -79,7 +79,7 @@ internal sealed class ChangeStreamWorker<TDoc>
     {
         while (!_ct.IsCancellationRequested)
         {
-            MongoDB.Driver.IChangeStreamCursor<ChangeStreamDocument<TDoc>> cursor = null;
+            IChangeStreamCursor<ChangeStreamDocument<TDoc>> cursor = null;
             // Taken before opening, so failure handling knows whether this attempt used a held
             // token even if _token changes during the cycle.
             bool usedToken = _token != null;

@@ -733,8 +733,7 @@ namespace BaseDal
         protected ReplaceOneResult HandleSaveOneWithOptinalAudit<TDt>(IMongoCollection<TDt> collection, TDt newEntity, ReplaceOptions replaceOptions,
             UpdateOptionsEx updateOptionsEx) where TDt : IEntityWithId<ID>
         {
-            var newDocuemnt = newEntity;
-            var auditUserInfo = ((newDocuemnt as IEntityAudit)?.AuditUserInfo) ?? updateOptionsEx?.AuditInfo;
+            var auditUserInfo = ((newEntity as IEntityAudit)?.AuditUserInfo) ?? updateOptionsEx?.AuditInfo;
 
             if (BaseMongoDal.DbAuditLog != null && auditUserInfo != null)
             {

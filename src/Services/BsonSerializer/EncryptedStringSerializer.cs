@@ -13,7 +13,7 @@ namespace BaseDal.Services.BsonSerializer
     public class EncryptedStringSerializer : SerializerBase<EncryptedString>
     {
         public override EncryptedString Deserialize(
-            MongoDB.Bson.Serialization.BsonDeserializationContext context,
+            BsonDeserializationContext context,
             BsonDeserializationArgs args)
         {
             // The stored value must be a BSON string or null; any other type makes ReadString throw.
@@ -22,11 +22,11 @@ namespace BaseDal.Services.BsonSerializer
                 context.Reader.ReadNull();
                 return null;
             }
-            return (EncryptedString)AvaAesCrypto.DecryptString(context.Reader.ReadString(), 16, false);
+            return AvaAesCrypto.DecryptString(context.Reader.ReadString(), 16, false);
         }
 
         public override void Serialize(
-            MongoDB.Bson.Serialization.BsonSerializationContext context,
+            BsonSerializationContext context,
             BsonSerializationArgs args, EncryptedString value)
         {
             if (value == null)
