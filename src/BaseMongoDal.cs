@@ -191,7 +191,7 @@ namespace BaseDal
         internal static PipelineDefinition<ChangeStreamDocument<BsonDocument>, ChangeStreamDocument<BsonDocument>> BuildDatabasePipeline(
             List<string> collectionNames, MongoChangeStreamParams changeStreamParams)
         {
-            var matchDocument = new BsonDocument("ns.coll", new BsonDocument("$in", new BsonArray(collectionNames.Select(x => (BsonValue)x))));
+            var matchDocument = new BsonDocument("ns.coll", new BsonDocument("$in", new BsonArray(collectionNames)));
             if (!string.IsNullOrEmpty(changeStreamParams.TypeFilter))
             {
                 matchDocument.Add("fullDocument._t", changeStreamParams.TypeFilter);

@@ -313,7 +313,7 @@ namespace BaseDal
             UpdateOptionsEx updateOptionsEx = null)
         {
             var updateOptions = new UpdateOptions { IsUpsert = updateOptionsEx?.IsUpsert ?? false };
-            var updateDefinition = (CreateDefinition<TField>(whereExpression, field, value, updateOptions)) ?? Builders<T>.Update.AddToSet(field, value);
+            var updateDefinition = CreateDefinition<TField>(whereExpression, field, value, updateOptions) ?? Builders<T>.Update.AddToSet(field, value);
             if (updateOptionsEx == null || !updateOptionsEx.SkipHandleEntitiesBeforeUpdate)
             {
                 HandleEntityBeforeUpdate(updateOptionsEx?.AuditInfo, ref updateDefinition);
@@ -326,7 +326,7 @@ namespace BaseDal
             UpdateOptionsEx updateOptionsEx = null) where TDt : T
         {
             var updateOptions = new UpdateOptions { IsUpsert = updateOptionsEx?.IsUpsert ?? false };
-            var updateDefinition = (CreateDefinition(whereExpression, field, value, updateOptions)) ?? Builders<TDt>.Update.AddToSet(field, value);
+            var updateDefinition = CreateDefinition(whereExpression, field, value, updateOptions) ?? Builders<TDt>.Update.AddToSet(field, value);
             if (updateOptionsEx == null || !updateOptionsEx.SkipHandleEntitiesBeforeUpdate)
             {
                 HandleEntityBeforeUpdate(updateOptionsEx?.AuditInfo, ref updateDefinition);
@@ -340,7 +340,7 @@ namespace BaseDal
             UpdateOptionsEx updateOptionsEx = null)
         {
             var updateOptions = new UpdateOptions { IsUpsert = updateOptionsEx?.IsUpsert ?? false };
-            var updateDefinition = (CreateDefinition<TField>(whereExpression, field, value, updateOptions)) ?? Builders<T>.Update.Push(field, value);
+            var updateDefinition = CreateDefinition<TField>(whereExpression, field, value, updateOptions) ?? Builders<T>.Update.Push(field, value);
             if (updateOptionsEx == null || !updateOptionsEx.SkipHandleEntitiesBeforeUpdate)
             {
                 HandleEntityBeforeUpdate(updateOptionsEx?.AuditInfo, ref updateDefinition);
@@ -354,7 +354,7 @@ namespace BaseDal
             UpdateOptionsEx updateOptionsEx = null) where DT : T
         {
             var updateOptions = new UpdateOptions { IsUpsert = updateOptionsEx?.IsUpsert ?? false };
-            var updateDefinition = (CreateDefinition(whereExpression, field, value, updateOptions)) ?? Builders<DT>.Update.Push(field, value);
+            var updateDefinition = CreateDefinition(whereExpression, field, value, updateOptions) ?? Builders<DT>.Update.Push(field, value);
             if (updateOptionsEx == null || !updateOptionsEx.SkipHandleEntitiesBeforeUpdate)
             {
                 HandleEntityBeforeUpdate(updateOptionsEx?.AuditInfo, ref updateDefinition);
@@ -586,7 +586,7 @@ namespace BaseDal
                 // For IncField the audit shows the resulting value, not the increment: an old
                 // value of 5 and an increment of 3 are logged as an after value of 8. This only
                 // applies when both the increment and the stored value are ints.
-                newValue = (S2)(object)((int)(object)newValue! + (oldValue).ToObject<int>());
+                newValue = (S2)(object)((int)(object)newValue! + oldValue.ToObject<int>());
             }
 
             var dataBefore = $"{{\"{fieldName}\": {(oldValue.SerializeDocument() ?? "null")} }}";
